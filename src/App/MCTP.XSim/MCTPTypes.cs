@@ -13,12 +13,16 @@ namespace MCTP
     {
         None = 0,
         CancelSending = 1,
+        TriggeredPRICE = CancelSending,
+        TriggeredTIME = CancelSending,
         Canceled = 2,
         NewOrderSending = 3,
         PreSubmitted = 4,
         Submitted = 5,
         PartialFilled = 6,
+        PartialFill = PartialFilled,
         FullFilled = 7,
+        Filled = FullFilled,
         Rejected = 8,
     }
 }

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using System.Runtime.Serialization.Formatters;
 using System.Drawing;
 using System.IO;
+using Kway = Fenvivia;
 
 
 namespace MCTP

@@ -2019,7 +2019,7 @@ namespace MCTP
 
         public virtual object DeSerializeConnectionParams(byte[] Stream)
         {
-            return Tools.DeSerializeImpl<BrokerConnectionParams>(Stream);
+            return Tools.DeSerializeImpl<BrokerConnectionParam>(Stream);
         }
         #endregion
 
