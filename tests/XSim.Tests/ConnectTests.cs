@@ -1,0 +1,135 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using ATPluginInterface;
+using Fenvivia;
+using MCTP.XSim;
+using Microsoft.Win32;
+using Xunit;
+
+namespace XSim.Tests
+{
+    /// <summary>載入、連線、帳號、商品代號與屬性視窗</summary>
+    public class ConnectTests
+    {
+        [Fact]
+        public void PluginLoadsAndInitializesInTheHost()
+        {
+            using (PluginSession s = new PluginSession(connect: false))
+            {
+                Assert.Equal(XSimPropertyDlg.CLSID, ((MTPA_ITradingPluginInfo)s.Plugin).PropertyWindowCLSID);
+                Assert.False(s.P.IsConnected);
+                Assert.Contains("插件建立中", s.ReadLog());
+            }
+        }
+
+        [Fact]
+        public void ConnectSignsOnAndDisconnectEnds()
+        {
+            using (PluginSession s = new PluginSession())
+            {
+                Assert.Contains("連線完成、可以下單了", s.Host.WaitFor("Connection Connected"));
+                Assert.True(s.P.IsConnected);
+                s.Server.WaitFor("Cmd=s UID=demo PWD=1234");
+
+                Ui.Run(() => s.P.Disconnect());
+                Assert.False(s.P.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void WrongPasswordReachesHostAsDisconnectedWithServerText()
+        {
+            using (PluginSession s = new PluginSession(connect: false, password: "wrong"))
+            {
+                Ui.Run(() => s.P.Connect(null));
+                Assert.Contains("使用者或密碼錯誤", s.Host.WaitFor("Connection Disconnected 登入失敗"));
+                Assert.False(s.P.IsConnected);
+            }
+        }
+
+        [Fact]
+        public void LinkLossReconnectsBySelf()
+        {
+            using (PluginSession s = new PluginSession())
+            {
+                s.Server.Stop();
+                Assert.True(SpinWait.SpinUntil(() => !s.P.IsConnected, 10000));
+                s.Server.Start();
+                Assert.True(SpinWait.SpinUntil(() => s.P.IsConnected, 20000));
+            }
+        }
+
+        [Fact]
+        public void AccountsIncludeGroupsAndTraderAccountProperty()
+        {
+            using (PluginSession s = new PluginSession(key => key.CreateSubKey("AccGroups\\群組一").Close()))
+            {
+                MTPA_ITradingPluginInfo2 info = s.Plugin;
+                Assert.Equal(new string[] { PluginSession.Account, "[-群組一-]" }, info.AccountNames);
+                Assert.Equal(info.AccountNames, info.Accounts);
+
+                MTPA_ITraderPropertiesInfo props = s.Plugin;
+                Assert.Equal(PluginSession.Account, props.get_Property(1, new TraderAdditionalParams(), MTPA_TraderProperties.Account));
+                TraderAdditionalParams p = new TraderAdditionalParams();
+                p.BranchID = "F002";
+                p.AcNo = "7654321";
+                p.SubAcNo = "01";
+                Assert.Equal("F002-7654321-01", props.get_Property(1, p, MTPA_TraderProperties.Account));
+            }
+        }
+
+        [Fact]
+        public void SymbologyGivesBackWhatItWasGiven()
+        {
+            using (PluginSession s = new PluginSession(connect: false))
+            {
+                MTPA_MCSymbolInfo2 info = ((MTPA_ITradingPluginSymbology3)s.Plugin).get_MCSymbolInfo(PluginSession.Sym);
+                Assert.Equal("TXF", info.SymbolName);
+                Assert.Equal("TAIFEX", info.SymbolExchange);
+                Assert.Equal(200, info.BigPointValue);
+                Assert.Equal(new DateTime(2026, 12, 16), info.SymbolExpiry);
+                Assert.Equal(PluginSession.Sym, ((MTPA_ITradingPluginSymbology3)s.Plugin).get_BrokerSymbolName(info));
+                Assert.Equal(MTPA_MCSymbolCategories.Future, ((MTPA_ITradingPluginSymbology2)s.Plugin).get_SymbolCategory(PluginSession.Sym));
+            }
+        }
+
+        class PropertiesHost : MTPA_HOST_ITradingPlugin
+        {
+            public object Plugin { get; set; }
+            public object TraderAdditionalParams { get; set; }
+        }
+
+        [Fact]
+        public async Task PropertyWindowSavesConnectionAndTraderParamsRoundTrip()
+        {
+            using (PluginSession s = new PluginSession(connect: false))
+            {
+                PropertiesHost host = new PropertiesHost();
+                host.Plugin = s.Plugin;
+                MTPA_ITradingPluginPropertiesWindow2 dlg = Ui.Run(() => new XSimPropertyDlg());
+                Ui.Run(() => dlg.SetDefaultProperties(host, new MTPA_MCSymbolInfo2()));
+                Task fill = Ui.OnControl("Host", c =>
+                {
+                    c.Text = "127.0.0.1:7777";
+                    c.FindForm().Controls.Find("AcNo", true)[0].Text = "1234567";
+                    c.FindForm().Controls.Find("StrategyName", true)[0].Text = "大眾版預設交易模組";
+                    c.FindForm().AcceptButton.PerformClick();
+                });
+                Assert.True(Ui.Run(() => dlg.ShowProperties(0, host, new MTPA_MCSymbolInfo2())));
+                await fill;
+
+                Assert.Equal("127.0.0.1:7777", BrokerConnectionParam.Load(ImplMCTP.CommonRegKey).Host);
+                TraderAdditionalParams p = (TraderAdditionalParams)host.TraderAdditionalParams;
+                Assert.Equal("1234567", p.AcNo);
+
+                MTPA_ITPSerializable ser = s.Plugin;
+                TraderAdditionalParams back = (TraderAdditionalParams)ser.DeSerializeTraderAdditionalParams(ser.SerializeTraderAdditionalParams(p));
+                Assert.Equal("大眾版預設交易模組", back.StrategyName);
+                BrokerConnectionParam conn = (BrokerConnectionParam)s.Plugin.DeSerializeConnectionParams(
+                    s.Plugin.SerializeConnectionParams(BrokerConnectionParam.Load(ImplMCTP.CommonRegKey)));
+                Assert.Equal("127.0.0.1:7777", conn.Host);
+            }
+        }
+    }
+}
