@@ -73,6 +73,15 @@ namespace Fenvivia
             }
         }
 
+        /// <summary>交易中心結束: 委託的擁有者已不在, 之後由今日委託檔還原</summary>
+        internal void ClearBrokerOrders()
+        {
+            lock (BrokerOrders_)
+            {
+                BrokerOrders_.Clear();
+            }
+        }
+
         public BrokerOrder TryGetBrokerOrder(int ownerId, string ordNo)
         {
             lock (BrokerOrders_)

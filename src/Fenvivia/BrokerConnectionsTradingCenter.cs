@@ -73,6 +73,8 @@ namespace Fenvivia
             foreach (BrokerConnection conn in Connections_)
                 conn.Dispose();
             Connections_.Clear();
+            foreach (AccRec acc in AccRecs_)
+                acc.ClearBrokerOrders();
             WriteLogMsg(MessageLevel.Log, "交易中心結束");
         }
 

@@ -355,6 +355,7 @@ namespace XSim.Tests
         {
             Stop();
             Server.Dispose();
+            Directory.Delete(LogPath, true);
         }
     }
 }
