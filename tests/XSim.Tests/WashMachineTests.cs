@@ -37,6 +37,7 @@ namespace XSim.Tests
             {
                 s.Trader(1);
                 int id = s.Order(1, BuyLimit(16990));
+                int outOfRange = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Sell, MTPA_OrdrCtgry.Limit, 1, limit: 5000));
                 s.Host.WaitFor(string.Format("Order {0} Connected", id));
                 s.Quote(16995);
                 Assert.False(s.Host.Has(string.Format("Order {0} Filled", id)));
@@ -44,6 +45,7 @@ namespace XSim.Tests
                 s.Quote(16990);
                 s.Host.WaitFor(string.Format("Order {0} Filled filled=1 avg=16990", id));
                 s.Server.WaitFor("Qty=1 Pri=M TIF=I");
+                Assert.False(s.Host.Has(string.Format("Order {0} Filled", outOfRange)));
             }
         }
 
