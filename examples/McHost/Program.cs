@@ -77,7 +77,7 @@ namespace McHost
   init                                   Initialize
   props                                  屬性視窗 (SetDefaultProperties, ShowProperties), 確定後的參數作為交易員參數
   fill 欄位 值 / click 按鈕              在開著的視窗輸入欄位 / 按按鈕 (Name 或文字)
-  connect / disconnect                   Connect / Disconnect
+  connect / disconnect / status          Connect / Disconnect / IsConnected
   accounts                               AccountNames, Accounts
   account 交易員                         get_Property(Account)
   symbol 商品                            get_MCSymbolInfo, get_SymbolCategory, 再 get_BrokerSymbolName
@@ -142,6 +142,9 @@ namespace McHost
         static void Run(string[] a)
         {
             MTPA_ITradingPlugin plugin = Plugin_;
+            // MultiCharts 沒有交易員參數時先取預設的
+            if (Host_.TraderAdditionalParams == null)
+                ((MTPA_ITradingPluginPropertiesWindow2)PropertyDlg_).SetDefaultProperties(Host_, new MTPA_MCSymbolInfo2());
             switch (a[0])
             {
                 case "help":
@@ -153,11 +156,7 @@ namespace McHost
                     Console.WriteLine("Initialized");
                     break;
                 case "props":
-                    MTPA_MCSymbolInfo2 info = new MTPA_MCSymbolInfo2();
-                    MTPA_ITradingPluginPropertiesWindow2 dlg = PropertyDlg_;
-                    if (Host_.TraderAdditionalParams == null)
-                        dlg.SetDefaultProperties(Host_, info);
-                    Console.WriteLine("ShowProperties {0}", dlg.ShowProperties(0, Host_, info));
+                    Console.WriteLine("ShowProperties {0}", ((MTPA_ITradingPluginPropertiesWindow2)PropertyDlg_).ShowProperties(0, Host_, new MTPA_MCSymbolInfo2()));
                     PrintParams();
                     break;
                 case "fill":
@@ -171,6 +170,9 @@ namespace McHost
                     break;
                 case "disconnect":
                     plugin.Disconnect();
+                    Console.WriteLine("IsConnected {0}", plugin.IsConnected);
+                    break;
+                case "status":
                     Console.WriteLine("IsConnected {0}", plugin.IsConnected);
                     break;
                 case "accounts":

@@ -222,7 +222,7 @@ namespace Fenvivia
         public string PlaceOrderNotifyMessage(int traderId, string strategyName, int orderId, ref SNewOrder order)
         {
             return string.Format("[{0}][{1}:{2}]{3} {4} {5}{6} x{7} ", strategyName, traderId, orderId,
-                order.Side_ == OrderSide.Buy ? "買進" : "賣出", order.PType_, order.Price_,
+                order.Side_ == OrderSide.Buy ? "買進" : "賣出", new string[] { "市價", "限價", "停損", "停損限價" }[(int)order.PType_], order.Price_,
                 order.PType_ == OrderPType.StopLimit ? "/" + order.StopLimitPrice_ : string.Empty, order.Quantity_);
         }
         #endregion

@@ -184,8 +184,8 @@ namespace Fenvivia
         public double OrigPrice { get { return OrigPrice_; } }
         public int FilledQuantity { get { return FilledQty_; } }
         public int CanceledQuantity { get { return CanceledQty_; } }
-        public int LeavesQty { get { return Math.Max(0, OrigQuantity - FilledQty_ - CanceledQty_); } }
-        public bool IsWorkingOrder { get { return !IsRejected_ && LeavesQty > 0; } }
+        public int LeavesQty { get { return IsRejected_ ? 0 : Math.Max(0, OrigQuantity - FilledQty_ - CanceledQty_); } }
+        public bool IsWorkingOrder { get { return LeavesQty > 0; } }
         internal DateTime TDay { get { return TDay_; } }
 
         public int OwnerID
@@ -264,7 +264,7 @@ namespace Fenvivia
             Notify(BrokerOrderEvent.Filled, qty, amount);
         }
 
-        /// <summary>券商的累計成交 (查詢結果); 成交金額不明時為 null</summary>
+        /// <summary>券商的累計成交 (查詢結果); 成交金額不明 (null) 時以委託價格計</summary>
         public void SetOrderMatchSummary(string cumQty, string cumAmount)
         {
             int cum;
@@ -272,7 +272,7 @@ namespace Fenvivia
                 return;
             double amount;
             if (cumAmount == null || !double.TryParse(cumAmount, NumberStyles.Float, CultureInfo.InvariantCulture, out amount))
-                amount = FilledAmount_;
+                amount = FilledAmount_ + (cum - FilledQty_) * OrigPrice_;
             SetOrderMatch(cum - FilledQty_, amount - FilledAmount_, MatchRptType.Match);
         }
 

@@ -1,6 +1,6 @@
 // 替身 (stand-in): XSim 模擬交易伺服器與報價端.
 // 以 TCP 說 XSim 協定 (欄位 key=value 以 \x01 分隔, \n 結尾): 登入 s, 新單 n (回覆後逐筆成交 r), 刪單 d,
-// 委託查詢 a (每筆 o, 最後 a), 心跳 H. 成交價為標準輸入最後輸入的價格.
+// 委託查詢 a (每筆 o, 最後 a), 心跳 H. 成交價為標準輸入最後輸入的價格 (留在市場的限價單為其限價).
 // 報價: 建立 KWAYMCS (訂閱) 與 KWAYMCQ (報價) 佇列, 標準輸入每行 "商品 價格 [買價 賣價]" 發給已訂閱的商品並撮合委託.
 // 今日委託與訂閱寫在狀態檔, 重新啟動後沿用.
 // 用法: XSimServer PORT USER PASSWORD BrkID-Ivac-Name-MarketHex[,...] BrkID-lastOrdNo[,...] [狀態檔]
@@ -175,7 +175,7 @@ namespace XSimServer
                 foreach (Order o in Orders_)
                 {
                     if (o.Leaves > 0 && o.Root == f[0])
-                        Match(o);
+                        Match(o, false);
                 }
             }
             Console.WriteLine("price {0} {1}", f[0], f[1]);
@@ -196,7 +196,8 @@ namespace XSimServer
             return o.Limit == 0 || (o.IsBuy ? last <= o.Limit : last >= o.Limit);
         }
 
-        static void Match(Order o)
+        /// <summary>新單、剛觸發的停損單與市價以最後價格成交, 留在市場的限價單以其限價成交</summary>
+        static void Match(Order o, bool incoming)
         {
             bool triggered = o.Triggered;
             if (!CanFill(o, true))
@@ -205,11 +206,12 @@ namespace XSimServer
                     Save(o.ToLine());
                 return;
             }
+            double price = incoming || o.Triggered != triggered || o.Limit == 0 ? LastPrices_[o.Root] : o.Limit;
             int qty = o.Leaves;
             o.CumQty += qty;
             o.Leaves = 0;
             Save(o.ToLine());
-            Broadcast(Msg(0, "r", "OrdNo=" + o.OrdNo, "Pri=" + LastPrices_[o.Root].ToString(CultureInfo.InvariantCulture),
+            Broadcast(Msg(0, "r", "OrdNo=" + o.OrdNo, "Pri=" + price.ToString(CultureInfo.InvariantCulture),
                 "Qty=" + qty, "MktSeq=" + (++MktSeq_), "Time=" + DateTime.Now.ToString("HHmmss")));
         }
         #endregion
@@ -381,7 +383,7 @@ namespace XSimServer
                 Save(o.ToLine());
                 Send(Msg(seq, "n", "OrdNo=" + o.OrdNo, "Qty=" + o.Leaves));
                 if (o.Leaves > 0)
-                    Match(o);
+                    Match(o, true);
             }
 
             void Cancel(uint seq, Dictionary<string, string> v)

@@ -41,14 +41,18 @@ namespace XSim.Tests
             return invoker;
         }
 
+        /// <summary>在 UI 執行緒執行, 最多等一分鐘 (例如沒人按的對話框)</summary>
         public static T Run<T>(Func<T> f)
         {
-            return (T)Invoker_.Invoke(f);
+            IAsyncResult r = Invoker_.BeginInvoke(f);
+            if (!r.AsyncWaitHandle.WaitOne(60000))
+                throw new TimeoutException("UI 執行緒沒有回應");
+            return (T)Invoker_.EndInvoke(r);
         }
 
         public static void Run(Action a)
         {
-            Invoker_.Invoke(a);
+            Run(() => { a(); return 0; });
         }
 
         /// <summary>開著的視窗出現名稱 (Name) 為 name 的控制項時, 在 UI 執行緒對它做 act</summary>

@@ -29,7 +29,8 @@ namespace XSim.Tests
                 Assert.True(SpinWait.SpinUntil(() => !s.P.IsConnected, 10000));
                 s.Server.Start();
                 s.Server.Price("TXF 16985");
-                Assert.Contains("avg=16985", s.Host.WaitFor(string.Format("Order {0} Filled filled=1", id)));
+                Assert.Contains("avg=16990", s.Host.WaitFor(string.Format("Order {0} Filled filled=1", id)));
+                s.Host.WaitFor("Position F001-1234567- 1 16990");
                 Assert.True(SpinWait.SpinUntil(() => s.P.IsConnected, 10000));
             }
         }
