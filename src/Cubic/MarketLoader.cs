@@ -12,15 +12,8 @@ namespace Cubic.CSTC.TW
     {
         static readonly SymbolMarket TwFutSymbolMarket_ = new SymbolMarket("台灣期貨");
 
-        // 商品代號, 名稱
-        static readonly string[,] Products_ =
-        {
-            { "TXF", "臺股期貨" },
-            { "MXF", "小型臺指" },
-            { "TMF", "微型臺指" },
-            { "TE", "電子期貨" },
-            { "TF", "金融期貨" },
-        };
+        // 臺股期貨, 小型臺指, 微型臺指, 電子期貨, 金融期貨
+        static readonly string[] Products_ = { "TXF", "MXF", "TMF", "TE", "TF" };
 
         public static SymbolMarket TwFutSymbolMarket
         {
@@ -32,10 +25,9 @@ namespace Cubic.CSTC.TW
         {
             if (tc == null)
                 return;
-            for (int i = 0; i < Products_.GetLength(0); i++)
+            foreach (string product in Products_)
             {
-                BrokerSymbol bsymb = new BrokerSymbol(Products_[i, 0]);
-                bsymb.SymbolName = Products_[i, 1];
+                BrokerSymbol bsymb = new BrokerSymbol(product);
                 bsymb.SymbolMarket = TwFutSymbolMarket_;
                 tc.AddBrokerSymbol(bsymb);
             }

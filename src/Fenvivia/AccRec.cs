@@ -99,7 +99,6 @@ namespace Fenvivia
     public class BrokerSymbol
     {
         public string SymbolKey { get; private set; }
-        public string SymbolName { get; set; }
         public SymbolMarket SymbolMarket { get; set; }
 
         public BrokerSymbol(string key)

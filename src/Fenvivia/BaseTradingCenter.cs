@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
 using System.Text;
 using System.Threading;
@@ -25,20 +24,15 @@ namespace Fenvivia
         readonly SortedList<string, BrokerSymbol> BrokerSymbols_ = new SortedList<string, BrokerSymbol>();
 
         protected readonly CommonSettings CommonSettings_ = new CommonSettings();
-        protected readonly string Caption_;
-        protected readonly Icon Icon_;
 
-        protected BaseTradingCenter(string commonRegKey, string defaultLogPath, string logPreFileName, Icon icon, string caption)
+        protected BaseTradingCenter(string commonRegKey, string defaultLogPath, string logPreFileName)
         {
             CommonRegKey_ = commonRegKey;
             LogPreFileName_ = logPreFileName;
-            Icon_ = icon;
-            Caption_ = caption;
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(commonRegKey))
             {
                 LogPath_ = LocalPath(RegValue.Get(key, "LogPath", defaultLogPath));
             }
-            CommonSettings_.Load(commonRegKey);
         }
 
         /// <summary>非 Windows 系統: "C:\X\Log\" 放在使用者目錄下的 X/Log/</summary>

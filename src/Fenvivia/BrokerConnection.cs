@@ -57,8 +57,6 @@ namespace Fenvivia
 
         public BrokerConnectionState State { get; private set; }
 
-        public string LastMessage { get; private set; }
-
         /// <summary>連線記錄的明細等級 (依交易中心的 LogDetailFlag)</summary>
         public MessageLevel LogDetailFlag
         {
@@ -111,7 +109,6 @@ namespace Fenvivia
         public void SetConnectionState(BrokerConnectionState state, string msg)
         {
             State = state;
-            LastMessage = msg;
             WriteLogMsg(MessageLevel.Log, string.Format("連線狀態: {0} {1}", state, msg));
             if (state == BrokerConnectionState.LinkError && TradingCenter_.IsConnectRequested)
                 ReconnectTimer_.Start();
@@ -237,11 +234,6 @@ namespace Fenvivia
         public void AddOrderKey(AccRec accRec, int ownerId, string ordNo)
         {
             Keys_.Add(accRec.AccKey + "|" + ownerId + "|" + ordNo);
-        }
-
-        public bool Contains(AccRec accRec, int ownerId, string ordNo)
-        {
-            return Keys_.Contains(accRec.AccKey + "|" + ownerId + "|" + ordNo);
         }
 
         public void Clear()

@@ -35,7 +35,7 @@ namespace Fenvivia
         protected bool dataFeedThredIsAbort;
 
         protected BrokerConnectionsTradingCenter(string commonRegKey, string defaultLogPath, string logPreFileName, Icon icon, string caption, bool checkWebVer)
-            : base(commonRegKey, defaultLogPath, logPreFileName, icon, caption)
+            : base(commonRegKey, defaultLogPath, logPreFileName)
         {
             CheckWebVer_ = checkWebVer;
             checkOrdersDlg_ = new CheckOrdersDlg(caption, icon);
@@ -62,7 +62,6 @@ namespace Fenvivia
         {
             WriteLogMsg(MessageLevel.Log, "交易中心初始化");
             CommonSettings_.Load(CommonRegKey);
-            LoadStrategy();
             if (CheckWebVer_)
                 CheckWebVer();
         }

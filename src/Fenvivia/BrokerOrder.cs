@@ -181,8 +181,6 @@ namespace Fenvivia
         public string StrLastTime { get; set; }
         public string StrOrigBS { get { return OrigQty_ > 0 ? "B" : "S"; } }
         public int OrigQuantity { get { return Math.Abs(OrigQty_); } }
-        public double OrigPrice { get { return OrigPrice_; } }
-        public int FilledQuantity { get { return FilledQty_; } }
         public int CanceledQuantity { get { return CanceledQty_; } }
         public int LeavesQty { get { return IsRejected_ ? 0 : Math.Max(0, OrigQuantity - FilledQty_ - CanceledQty_); } }
         public bool IsWorkingOrder { get { return LeavesQty > 0; } }
@@ -230,7 +228,7 @@ namespace Fenvivia
 
         public void SetResult(string errCode, string errText, BrokerResultType type)
         {
-            SetResult(string.IsNullOrEmpty(errCode), string.Format("({0}){1}", errCode, errText), type);
+            SetResult(string.IsNullOrEmpty(errCode), string.IsNullOrEmpty(errCode) ? errText : string.Format("({0}){1}", errCode, errText), type);
         }
 
         void SetResult(bool isSuccess, string msg, BrokerResultType type)

@@ -102,6 +102,27 @@ namespace XSim.Tests
         }
 
         [Fact]
+        public void ModifiedTriggeredOrderChangesItsPriceAtTheBroker()
+        {
+            using (PluginSession s = new PluginSession())
+            {
+                s.Trader(1);
+                int id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Sell, MTPA_OrdrCtgry.StopLimit, 1, limit: 16990, stop: 16980));
+                s.Host.WaitFor(string.Format("Order {0} Connected", id));
+                int from = s.Host.Count;
+                s.Quote(16980);
+                s.Server.WaitFor("Side=S Qty=1 Pri=16990 TIF=R");
+                s.Host.WaitFor(string.Format("Order {0} Connected", id), from);
+
+                s.Modify(1, id, PluginSession.SOrder(MTPA_OrdrActn.Sell, MTPA_OrdrCtgry.Limit, 1, limit: 16985, stop: 16985));
+                s.Server.WaitFor("Side=S Qty=1 Pri=16985 TIF=R");
+                s.Quote(16985);
+                s.Host.WaitFor(string.Format("Order {0} Filled filled=1 avg=16985", id));
+                Assert.False(s.Host.Has(string.Format("Order {0} Canceled", id)));
+            }
+        }
+
+        [Fact]
         public void ModifiedSentOrderIsCanceledAndPlacedAgainUnderTheSameId()
         {
             using (PluginSession s = new PluginSession(key => key.SetValue("OrderReplacing", "False")))
