@@ -55,7 +55,7 @@ namespace XSim.Tests
             Run(() => { a(); return 0; });
         }
 
-        /// <summary>開著的視窗出現名稱 (Name) 為 name 的控制項時, 在 UI 執行緒對它做 act</summary>
+        /// <summary>強制回應的視窗 (對話框) 出現名稱 (Name) 為 name 的控制項時, 在 UI 執行緒對它做 act</summary>
         public static Task OnControl(string name, Action<Control> act)
         {
             return Task.Run(() =>
@@ -80,7 +80,7 @@ namespace XSim.Tests
             for (int i = Application.OpenForms.Count - 1; i >= 0; i--)
             {
                 Form f = Application.OpenForms[i];
-                Control[] found = f.Visible ? f.Controls.Find(name, true) : new Control[0];
+                Control[] found = f.Visible && f.Modal ? f.Controls.Find(name, true) : new Control[0];
                 if (found.Length > 0)
                     return found[0];
             }
