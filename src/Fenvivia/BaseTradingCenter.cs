@@ -61,13 +61,19 @@ namespace Fenvivia
         #region 記錄
         public virtual void WriteLogMsg(MessageLevel messageLevel, string Text)
         {
-            string line = string.Format("{0:HH:mm:ss.fff} [{1}] {2}{3}", DateTime.Now, messageLevel, Text, Environment.NewLine);
+            AppendLine(string.Format("{0}_{1:yyyyMMdd}.log", LogPreFileName_, DateTime.Today),
+                string.Format("{0:HH:mm:ss.fff} [{1}] {2}", DateTime.Now, messageLevel, Text));
+        }
+
+        /// <summary>記錄路徑下的檔案加一行</summary>
+        void AppendLine(string fileName, string line)
+        {
             lock (LogLock_)
             {
                 try
                 {
                     Directory.CreateDirectory(LogPath_);
-                    File.AppendAllText(Path.Combine(LogPath_, string.Format("{0}_{1:yyyyMMdd}.log", LogPreFileName_, DateTime.Today)), line, Encoding.UTF8);
+                    File.AppendAllText(Path.Combine(LogPath_, fileName), line + Environment.NewLine, Encoding.UTF8);
                 }
                 catch (IOException)
                 {
@@ -223,20 +229,20 @@ namespace Fenvivia
 
         #region 今日委託檔
         /// <summary>今日委託檔 (每次送出與異動寫一行, 還原時同一委託以最後一行為準)</summary>
+        string TDayOrdersFileName
+        {
+            get { return string.Format("{0}_TDayOrders_{1:yyyyMMdd}.txt", LogPreFileName_, BrokerOrder.TradingDay); }
+        }
+
         protected string TDayOrdersFile
         {
-            get { return Path.Combine(LogPath_, string.Format("{0}_TDayOrders_{1:yyyyMMdd}.txt", LogPreFileName_, BrokerOrder.TradingDay)); }
+            get { return Path.Combine(LogPath_, TDayOrdersFileName); }
         }
 
         internal void SaveBrokerOrder(BrokerOrder border)
         {
-            if (string.IsNullOrEmpty(border.OrderNo))
-                return;
-            lock (LogLock_)
-            {
-                Directory.CreateDirectory(LogPath_);
-                File.AppendAllText(TDayOrdersFile, border.ToPersistentString() + Environment.NewLine, Encoding.UTF8);
-            }
+            if (!string.IsNullOrEmpty(border.OrderNo))
+                AppendLine(TDayOrdersFileName, border.ToPersistentString());
         }
         #endregion
 
