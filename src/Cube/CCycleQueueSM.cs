@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.MemoryMappedFiles;
 using System.Threading;
@@ -7,7 +8,7 @@ namespace Cube.KFCLib
 {
     /// <summary>
     /// 具名的循環訊息佇列, 放在共享記憶體 (暫存目錄 CCycleQueueSM 下同名的記憶體對應檔), 可跨行程使用;
-    /// 每個佇列一個讀取行程, 寫入由鎖保護. 佇列滿時新的訊息丟棄.
+    /// 每個佇列一個讀取行程; 寫入鎖住同名的 .lock 檔 (跨行程的檔案鎖, 行程內共用一個). 佇列滿時新的訊息丟棄.
     /// 檔頭: [0] 容量 int, [8] 寫入位置 long, [16] 讀取位置 long; 訊息: 長度 int + 內容
     /// </summary>
     public class CCycleQueueSM : IDisposable
@@ -20,6 +21,9 @@ namespace Cube.KFCLib
         readonly MemoryMappedFile Map_;
         readonly MemoryMappedViewAccessor View_;
         readonly int Capacity_;
+        /// <summary>同名佇列的寫入鎖檔, 行程內共用 (關閉同一檔案的其他 handle 會解除行程的檔案鎖)</summary>
+        static readonly Dictionary<string, FileStream> WriteLocks_ = new Dictionary<string, FileStream>();
+        readonly FileStream WriteLock_;
 
         CCycleQueueSM(string path, bool create)
         {
@@ -34,6 +38,11 @@ namespace Cube.KFCLib
             }
             View_ = Map_.CreateViewAccessor();
             Capacity_ = View_.ReadInt32(0);
+            lock (WriteLocks_)
+            {
+                if (!WriteLocks_.TryGetValue(path, out WriteLock_))
+                    WriteLocks_.Add(path, WriteLock_ = new FileStream(path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite));
+            }
         }
 
         static string PathOf(string name)
@@ -71,15 +80,34 @@ namespace Cube.KFCLib
         /// <summary>加入一則訊息</summary>
         public void Add(byte[] msg)
         {
-            lock (this)
+            lock (WriteLock_)
             {
-                long w = View_.ReadInt64(8);
-                if (w + 4 + msg.Length - View_.ReadInt64(16) > Capacity_)
-                    return;
-                Copy(w, BitConverter.GetBytes(msg.Length), true);
-                Copy(w + 4, msg, true);
-                Thread.MemoryBarrier();
-                View_.Write(8, w + 4 + msg.Length);
+                while (true)
+                {
+                    try
+                    {
+                        WriteLock_.Lock(0, 1);
+                        break;
+                    }
+                    catch (IOException)
+                    {
+                        Thread.Sleep(1);
+                    }
+                }
+                try
+                {
+                    long w = View_.ReadInt64(8);
+                    if (w + 4 + msg.Length - View_.ReadInt64(16) > Capacity_)
+                        return;
+                    Copy(w, BitConverter.GetBytes(msg.Length), true);
+                    Copy(w + 4, msg, true);
+                    Thread.MemoryBarrier();
+                    View_.Write(8, w + 4 + msg.Length);
+                }
+                finally
+                {
+                    WriteLock_.Unlock(0, 1);
+                }
             }
         }
 

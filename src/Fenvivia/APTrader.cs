@@ -146,10 +146,11 @@ namespace Fenvivia
         {
             AfterChgSOrder = order;
             StopLimitPrice = order.StopLimitPrice_;
-            if (BrokerOrder == null || !BrokerOrder.IsWorkingOrder)
+            BrokerConnection conn = BrokerOrder == null ? null : BrokerOrder.AccRec.BrokerConnection;
+            if (conn == null || conn.State != BrokerConnectionState.Connected || !BrokerOrder.IsWorkingOrder)
                 return;
             IsChgPriPending_ = true;
-            BrokerOrder.AccRec.BrokerConnection.SendCancel(BrokerOrder);
+            conn.SendCancel(BrokerOrder);
         }
 
         /// <summary>交易中心保留的委託直接刪除, 傳回刪除數量</summary>

@@ -193,7 +193,7 @@ namespace Fenvivia
             return true;
         }
 
-        /// <summary>刪單: 保留的委託立即刪除, 已送出的送刪單到券商 (刪單回報後 OnOrderCanceled)</summary>
+        /// <summary>刪單: 保留的委託立即刪除, 已送出的送刪單到券商 (刪單回報後 OnOrderCanceled); 帳號未連線時不送</summary>
         public BrokerCancelState CancelOrder(APTrader trader, int apOrderID)
         {
             APOrder ao = null;
@@ -209,8 +209,11 @@ namespace Fenvivia
             BrokerOrder border = ao.BrokerOrder;
             if (border == null || !border.IsWorkingOrder)
                 return BrokerCancelState.NotWorking;
+            BrokerConnection conn = border.AccRec.BrokerConnection;
+            if (conn == null || conn.State != BrokerConnectionState.Connected)
+                return BrokerCancelState.NotConnected;
             ao.isRptSubmitted = true;
-            border.AccRec.BrokerConnection.SendCancel(border);
+            conn.SendCancel(border);
             return BrokerCancelState.CancelSending;
         }
 

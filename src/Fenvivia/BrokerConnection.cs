@@ -127,6 +127,7 @@ namespace Fenvivia
 
             TradingCenter_.SetAccReady(this, accRecs);
 
+            QueryingRequestsCount_ = 0;
             IsQuerying_ = true;
             foreach (AccRec accRec in accRecs)
             {

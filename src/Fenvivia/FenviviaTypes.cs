@@ -60,7 +60,7 @@ namespace Fenvivia
         SignonFailed,
     }
 
-    public enum BrokerCancelState { Canceled, CancelSending, NotFound, NotWorking }
+    public enum BrokerCancelState { Canceled, CancelSending, NotFound, NotWorking, NotConnected }
 
     /// <summary>AP委託類別: TX1 直接送券商, TX2X 由交易中心保留(洗價機觸價後才送)</summary>
     [Flags]

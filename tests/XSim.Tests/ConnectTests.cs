@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using ATPluginInterface;
@@ -31,6 +33,8 @@ namespace XSim.Tests
                 Assert.Contains("連線完成、可以下單了", s.Host.WaitFor("Connection Connected"));
                 Assert.True(s.P.IsConnected);
                 s.Server.WaitFor("Cmd=s UID=demo PWD=1234");
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(ImplMCTP.CommonRegKey + "\\Connection"))
+                    Assert.IsType<byte[]>(key.GetValue("PassWD"));
 
                 Ui.Run(() => s.P.Disconnect());
                 Assert.False(s.P.IsConnected);
@@ -51,8 +55,15 @@ namespace XSim.Tests
         [Fact]
         public void LinkLossReconnectsBySelf()
         {
-            using (PluginSession s = new PluginSession())
+            using (PluginSession s = new PluginSession(connect: false))
+            using (LinkProxy proxy = new LinkProxy(s))
             {
+                // 等待委託查詢回覆時斷線: 重新登入後查詢完成即連線完成
+                int queries = 0;
+                proxy.ToServer = m => m.Contains("Cmd=a") && Interlocked.Increment(ref queries) == 1 ? null : m;
+                s.Connect();
+                Assert.Equal(2, queries);
+
                 s.Server.Stop();
                 Assert.True(SpinWait.SpinUntil(() => !s.P.IsConnected, 10000));
                 s.Server.Start();
@@ -126,6 +137,7 @@ namespace XSim.Tests
                 MTPA_ITPSerializable ser = s.Plugin;
                 TraderAdditionalParams back = (TraderAdditionalParams)ser.DeSerializeTraderAdditionalParams(ser.SerializeTraderAdditionalParams(p));
                 Assert.Equal("大眾版預設交易模組", back.StrategyName);
+                Assert.Throws<SerializationException>(() => ser.DeSerializeTraderAdditionalParams(Tools.SerializeImpl(new List<string>())));
                 BrokerConnectionParam conn = (BrokerConnectionParam)s.Plugin.DeSerializeConnectionParams(
                     s.Plugin.SerializeConnectionParams(BrokerConnectionParam.Load(ImplMCTP.CommonRegKey)));
                 Assert.Equal("127.0.0.1:7777", conn.Host);

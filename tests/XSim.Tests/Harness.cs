@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -224,6 +225,80 @@ namespace XSim.Tests
         public void Dispose()
         {
             Stop();
+        }
+    }
+
+    /// <summary>插件與伺服器之間的轉送: 每則訊息先經過 ToServer / ToClient (傳回 null 則中斷這條連線)</summary>
+    sealed class LinkProxy : IDisposable
+    {
+        static readonly Encoding Bytes_ = Encoding.GetEncoding(28591);
+        readonly TcpListener Listener_ = new TcpListener(IPAddress.Loopback, 0);
+        readonly int ServerPort_;
+        public Func<string, string> ToServer = m => m;
+        public Func<string, string> ToClient = m => m;
+
+        /// <summary>把插件的連線主機改成這個轉送</summary>
+        public LinkProxy(PluginSession s)
+        {
+            ServerPort_ = s.Server.Port;
+            Listener_.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+            BrokerConnectionParam param = BrokerConnectionParam.Load(ImplMCTP.CommonRegKey);
+            param.Host = "127.0.0.1:" + ((IPEndPoint)Listener_.LocalEndpoint).Port;
+            param.Save(ImplMCTP.CommonRegKey);
+        }
+
+        void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = Listener_.AcceptTcpClient();
+                    TcpClient server = new TcpClient();
+                    try
+                    {
+                        server.Connect(IPAddress.Loopback, ServerPort_);
+                    }
+                    catch (SocketException)
+                    {
+                        client.Close();
+                        continue;
+                    }
+                    new Thread(() => Pump(client, server, m => ToServer(m))) { IsBackground = true }.Start();
+                    new Thread(() => Pump(server, client, m => ToClient(m))) { IsBackground = true }.Start();
+                }
+            }
+            catch (SocketException)
+            {
+            }
+        }
+
+        static void Pump(TcpClient from, TcpClient to, Func<string, string> f)
+        {
+            try
+            {
+                StreamReader reader = new StreamReader(from.GetStream(), Bytes_);
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string m = f(line + "\n");
+                    if (m == null)
+                        break;
+                    byte[] b = Bytes_.GetBytes(m);
+                    to.GetStream().Write(b, 0, b.Length);
+                }
+            }
+            catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is InvalidOperationException)
+            {
+            }
+            from.Close();
+            to.Close();
+        }
+
+        public void Dispose()
+        {
+            Listener_.Stop();
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Cube.KFCLib;
 using Cubic.CSTC.TW;
 using Fenvivia;
@@ -37,8 +38,26 @@ namespace XSim.Tests
                     Assert.Equal("TXF|T|" + i, Encoding.Default.GetString(reader.Peek()));
                     Assert.Equal(big.Length, reader.Peek().Length);
                 }
+
+                // 同一佇列的兩個寫入者同時加入: 訊息都完整, 各自的順序不變
+                using (CCycleQueueSM other = CCycleQueueSM.Open(name))
+                {
+                    Parallel.Invoke(
+                        () => { for (int i = 0; i < 3000; i++) writer.Add(Encoding.Default.GetBytes("A" + i)); },
+                        () => { for (int i = 0; i < 3000; i++) other.Add(Encoding.Default.GetBytes("B" + i)); });
+                }
+                int a = 0, b = 0;
+                byte[] m;
+                while ((m = reader.Peek()) != null)
+                {
+                    string t = Encoding.Default.GetString(m);
+                    Assert.Equal(t[0] == 'A' ? "A" + a++ : "B" + b++, t);
+                }
+                Assert.Equal(6000, a + b);
             }
-            File.Delete(Path.Combine(Path.GetTempPath(), "CCycleQueueSM", name));
+            string path = Path.Combine(Path.GetTempPath(), "CCycleQueueSM", name);
+            File.Delete(path);
+            File.Delete(path + ".lock");
         }
 
         [Fact]
@@ -64,8 +83,10 @@ namespace XSim.Tests
                 key.SetValue("WashPriceRange", "0.1");
                 key.SetValue("OrderReplacing", "False");
                 key.SetValue("SMART_OCO_TradeThroughSortedType", "數量價格");
+                key.CreateSubKey("Connection").SetValue("PassWD", "1234");
             }
             s.Load(regKey);
+            Assert.Equal("1234", BrokerConnectionParam.Load(regKey).PassWD);
             Registry.CurrentUser.DeleteSubKeyTree(regKey);
             Assert.Equal(0.1, s.WashPriceRange);
             Assert.False(s.OrderReplacing);
