@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using ATPluginInterface;
 using Xunit;
@@ -50,8 +51,10 @@ namespace XSim.Tests
         [Fact]
         public void SentLimitOrderRestsCancelsAndFillsAtThePrice()
         {
-            using (PluginSession s = new PluginSession(key => key.SetValue("OrderReplacing", "False")))
+            using (PluginSession s = new PluginSession(key => key.SetValue("OrderReplacing", "False"), connect: false))
+            using (LinkProxy proxy = new LinkProxy(s))
             {
+                s.Connect();
                 s.Trader(1);
                 int id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 1, limit: 16990));
                 s.Host.WaitFor(string.Format("Order {0} Connected", id));
@@ -59,19 +62,41 @@ namespace XSim.Tests
                 s.Cancel(1, id);
                 s.Host.WaitFor(string.Format("Order {0} Canceled", id));
 
-                id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 1, limit: 17000));
-                s.Host.WaitFor(string.Format("Order {0} Filled filled=1 avg=17000", id));
+                // 斷線時的刪單不送出, 重新連線後再刪
+                id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 1, limit: 16980));
+                s.Server.WaitFor("Pri=16980 TIF=R");
+                s.Server.Stop();
+                Assert.True(SpinWait.SpinUntil(() => !s.P.IsConnected, 10000));
+                s.Cancel(1, id);
+                s.Server.Start();
+                Assert.True(SpinWait.SpinUntil(() => s.P.IsConnected, 20000));
+                s.Cancel(1, id);
+                s.Host.WaitFor(string.Format("Order {0} Canceled", id));
+
+                // 成交分兩筆回報: 部位逐筆增加
+                proxy.ToClient = m => m.Contains("Cmd=r") ? m.Replace("\x01Qty=2\x01", "\x01Qty=1\x01") + m.Replace("\x01Qty=2\x01", "\x01Qty=1\x01") : m;
+                s.Server.Price("TXF 17000");
+                id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 2, limit: 17000));
+                s.Host.WaitFor("Position F001-1234567- 1 ");
+                s.Host.WaitFor(string.Format("Order {0} Filled filled=2 avg=17000", id));
+                s.Host.WaitFor("Position F001-1234567- 2 17000");
             }
         }
 
         [Fact]
-        public void OrderTheServerRefusesIsRejectedWithItsText()
+        public void OrderTheServerOrTheLinkRefusesIsRejectedWithItsText()
         {
             using (PluginSession s = new PluginSession(key => key.SetValue("OrderReplacing", "False")))
             {
                 s.Trader(1);
                 int id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 1, limit: 0));
                 Assert.Contains("價格錯誤", s.Host.WaitFor(string.Format("Order {0} Rejected", id)));
+
+                // 斷線後的委託被拒絕; 改這筆委託沒有作用, 也不出錯
+                Ui.Run(() => s.P.Disconnect());
+                id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 1, limit: 16990));
+                Assert.Contains("No connection", s.Host.WaitFor(string.Format("Order {0} Rejected", id)));
+                s.Modify(1, id, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 1, limit: 16980));
             }
         }
 

@@ -512,7 +512,12 @@ namespace MCTP
                             string _symsText;
                             double _price = 0;
                             RTLog(string.Format("{0}_{1}_{2}_START", _s[0], _s[1], _s[2]));
-                            if (_s.Length > 2 && m_rt_symbols.TryGetValue(_s[0], out _symsText))
+                            bool _hasSyms;
+                            lock (m_rt_symbols)
+                            {
+                                _hasSyms = m_rt_symbols.TryGetValue(_s[0], out _symsText);
+                            }
+                            if (_s.Length > 2 && _hasSyms)
                             {
                                 RTLog(string.Format("{0}_{1}_{2}_UPDATESTART", _s[0], _s[1], _s[2]));
                                 if (_s[1] == "T" && Double.TryParse(_s[2], out _price))
@@ -1600,7 +1605,7 @@ namespace MCTP
                     {
                         m_InvokeControl.Invoke(new System.Windows.Forms.MethodInvoker(() =>
                         {
-                            OnOrderState(trader, Orig_aporder.APSymbolID, border.AccRec.AccKey, Orig_aporder.APOrderID,
+                            OnOrderState(trader, Orig_aporder.APSymbolID, (border == null) ? "" : border.AccRec.AccKey, Orig_aporder.APOrderID,
                                 Orig_aporder.APFilledQuantity != 0 ? MTPA_OrdrsStatus.PartialFilled : MTPA_OrdrsStatus.Canceled,
                                 Orig_aporder.APFilledQuantity, Orig_aporder.AvgFillPrice,
                                 Orig_aporder.LastFillPrice, (border == null) ? "" : border.OrderNo + "-" + border.AmendOrderKey, (border == null) ? "" : border.LastMessage);
@@ -1646,7 +1651,12 @@ namespace MCTP
                 WashMachine.SymbolPrice symbolprice = null;
                 
                 string ss = "";
-                if (m_rt_symbols.TryGetValue(apOrder.APSymbolID, out ss))
+                bool hasSyms;
+                lock (m_rt_symbols)
+                {
+                    hasSyms = m_rt_symbols.TryGetValue(apOrder.APSymbolID, out ss);
+                }
+                if (hasSyms)
                 {
                     string[] s = ss.Split(',');
                     if (WM.GetCurrentPrice(s[0], out symbolprice))
@@ -1714,7 +1724,7 @@ namespace MCTP
                                     }
                                     else
                                     {
-                                        p.Position += (Corder.Action == MTPA_OrdrActn.Buy) ? apOrder.OrigOrder.Quantity_ : -apOrder.OrigOrder.Quantity_;
+                                        p.Position += (Corder.Action == MTPA_OrdrActn.Buy) ? thisFilled : -thisFilled;
                                     }
 
                                     if (_w * p.Position <= 0)
@@ -2465,7 +2475,8 @@ namespace MCTP
             }
             if (TryGetTrader(tempAPTrderID, out trader))
             {
-                trader.TryGetAPOrder(APOrderID, ref aporder);
+                if (!trader.TryGetAPOrder(APOrderID, ref aporder))
+                    return;
                 neworder = aporder.OrigOrder;
                 prevType = aporder.OrigPType;
 
