@@ -512,12 +512,7 @@ namespace MCTP
                             string _symsText;
                             double _price = 0;
                             RTLog(string.Format("{0}_{1}_{2}_START", _s[0], _s[1], _s[2]));
-                            bool _hasSyms;
-                            lock (m_rt_symbols)
-                            {
-                                _hasSyms = m_rt_symbols.TryGetValue(_s[0], out _symsText);
-                            }
-                            if (_s.Length > 2 && _hasSyms)
+                            if (_s.Length > 2 && TryGetRtSymbols(_s[0], out _symsText))
                             {
                                 RTLog(string.Format("{0}_{1}_{2}_UPDATESTART", _s[0], _s[1], _s[2]));
                                 if (_s[1] == "T" && Double.TryParse(_s[2], out _price))
@@ -1651,12 +1646,7 @@ namespace MCTP
                 WashMachine.SymbolPrice symbolprice = null;
                 
                 string ss = "";
-                bool hasSyms;
-                lock (m_rt_symbols)
-                {
-                    hasSyms = m_rt_symbols.TryGetValue(apOrder.APSymbolID, out ss);
-                }
-                if (hasSyms)
+                if (TryGetRtSymbols(apOrder.APSymbolID, out ss))
                 {
                     string[] s = ss.Split(',');
                     if (WM.GetCurrentPrice(s[0], out symbolprice))
@@ -2131,6 +2121,15 @@ namespace MCTP
         }
         void MTPA_ITradingPluginSymbology.UnsubscribeFromRT(string BrokerSymbolName)
         {
+        }
+
+        /// <summary>訂閱的商品 (與 SubscribeData 同一把鎖, 報價執行緒也會讀)</summary>
+        bool TryGetRtSymbols(string SymbolName, out string BrokerSymbolNames)
+        {
+            lock (m_rt_symbols)
+            {
+                return m_rt_symbols.TryGetValue(SymbolName, out BrokerSymbolNames);
+            }
         }
 
         void SubscribeData(string BrokerSymbolName)
