@@ -64,7 +64,7 @@ namespace XSim.Tests
 
                 // 斷線時的刪單不送出, 重新連線後再刪
                 id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 1, limit: 16980));
-                s.Server.WaitFor("Pri=16980 TIF=R");
+                s.Host.WaitFor(string.Format("Order {0} Connected", id));
                 s.Server.Stop();
                 Assert.True(SpinWait.SpinUntil(() => !s.P.IsConnected, 10000));
                 s.Cancel(1, id);
@@ -74,7 +74,11 @@ namespace XSim.Tests
                 s.Host.WaitFor(string.Format("Order {0} Canceled", id));
 
                 // 成交分兩筆回報: 部位逐筆增加
-                proxy.ToClient = m => m.Contains("Cmd=r") ? m.Replace("\x01Qty=2\x01", "\x01Qty=1\x01") + m.Replace("\x01Qty=2\x01", "\x01Qty=1\x01") : m;
+                proxy.ToClient = m =>
+                {
+                    string half = m.Replace("\x01Qty=2\x01", "\x01Qty=1\x01");
+                    return m.Contains("Cmd=r") ? half + half : m;
+                };
                 s.Server.Price("TXF 17000");
                 id = s.Order(1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Limit, 2, limit: 17000));
                 s.Host.WaitFor("Position F001-1234567- 1 ");
