@@ -348,7 +348,7 @@ namespace MCTP
                     return;
                 }
 
-                System.Threading.ThreadStart pdown = delegate
+                System.Threading.ThreadStart sendOrder = delegate
                 {
                     if (this.InvokeRequired)
                     {
@@ -445,8 +445,8 @@ namespace MCTP
                     }
                 };
 
-                System.Threading.Thread downloadData = new System.Threading.Thread(pdown);
-                downloadData.Start();
+                System.Threading.Thread sendThread = new System.Threading.Thread(sendOrder);
+                sendThread.Start();
             }
             catch (Exception e)
             {

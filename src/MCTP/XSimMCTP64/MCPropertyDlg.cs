@@ -45,11 +45,11 @@ namespace MCTP
                 MCPropertyDlg.Plugin_ = new PluginControl(host.Plugin as ATPluginInterface.MTPA_ITradingPlugin);
             }
         }
-        public static void InitializePlugin(ATPluginInterface.MTPA_ITradingPlugin plungin)
+        public static void InitializePlugin(ATPluginInterface.MTPA_ITradingPlugin plugin)
         {
             if(MCPropertyDlg.Plugin_ == null)
             {
-                MCPropertyDlg.Plugin_ = new PluginControl(plungin);
+                MCPropertyDlg.Plugin_ = new PluginControl(plugin);
             }
         }
 
@@ -113,18 +113,18 @@ namespace MCTP
         {
             try
             {
-                string str1 = @"C:\BaseImp\";
+                string logPath = @"C:\BaseImp\";
                 DateTime dt = DateTime.Now;
-                string tmpfn = str1 + string.Format("ShowWindows{0}{1:00}{2:00}.log", dt.Year, dt.Month, dt.Day);
+                string fileName = logPath + string.Format("ShowWindows{0}{1:00}{2:00}.log", dt.Year, dt.Month, dt.Day);
                 string logstr = dt.Date.ToShortDateString() + " " + dt.TimeOfDay + " 訊息:" + message;
 
 
-                if (!Directory.Exists(str1))
+                if (!Directory.Exists(logPath))
                 {
-                    Directory.CreateDirectory(str1);
+                    Directory.CreateDirectory(logPath);
 
                 }
-                using (StreamWriter writer = new StreamWriter(tmpfn, true))
+                using (StreamWriter writer = new StreamWriter(fileName, true))
                 {
 
                     writer.WriteLine(logstr);

@@ -12,7 +12,7 @@ namespace MCTP
         public static string MakeMCSymbolID(ref MTPA_MCSymbolInfo MCSymbolInfo)
         {
             if (string.IsNullOrEmpty(MCSymbolInfo.SymbolName)) return string.Empty;
-            MTPA_MCSymbolInfo2 v = _convert2(MCSymbolInfo);
+            MTPA_MCSymbolInfo2 v = ToMCSymbolInfo2(MCSymbolInfo);
             return MakeMCSymbolID(ref v);
         }  
 
@@ -86,7 +86,7 @@ namespace MCTP
         /// <summary>轉換</summary>
         /// <param name="source"></param>
         /// <returns></returns>
-        private static MTPA_MCSymbolInfo2 _convert2(MTPA_MCSymbolInfo source)
+        private static MTPA_MCSymbolInfo2 ToMCSymbolInfo2(MTPA_MCSymbolInfo source)
         {
             MTPA_MCSymbolInfo2 result = default(MTPA_MCSymbolInfo2);
             result.SymbolName = source.SymbolName;

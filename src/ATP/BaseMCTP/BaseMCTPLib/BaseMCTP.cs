@@ -505,10 +505,10 @@ namespace MCTP
                     }
                     try
                     {
-                        byte[] xx = _queuequote.Peek();
-                        if (xx != null && Adviser_ != null)
+                        byte[] quote = _queuequote.Peek();
+                        if (quote != null && Adviser_ != null)
                         {
-                            string[] _s = System.Text.Encoding.Default.GetString(xx).Split('|');
+                            string[] _s = System.Text.Encoding.Default.GetString(quote).Split('|');
                             string _symsText;
                             double _price = 0;
                             RTLog(string.Format("{0}_{1}_{2}_START", _s[0], _s[1], _s[2]));
@@ -1154,51 +1154,51 @@ namespace MCTP
             try
             {
                 SortedList<string, PositionInfo> positions = new SortedList<string, PositionInfo>();
-                List<string> _O = null;
-                BrokerSymbol2Traders.TryGetValue(_sym, out _O);
-                if (_O != null)
+                List<string> traderTags = null;
+                BrokerSymbol2Traders.TryGetValue(_sym, out traderTags);
+                if (traderTags != null)
                 {
-                    foreach (string IDs in _O)
+                    foreach (string IDs in traderTags)
                     {
-                        string[] _S = IDs.Split('|');
+                        string[] idParts = IDs.Split('|');
                         MCTrader _mt = null;
-                        if (MCTraderList.TryGetValue(int.Parse(_S[0]), out _mt))
+                        if (MCTraderList.TryGetValue(int.Parse(idParts[0]), out _mt))
                         {
                             ApTraderInfo apinfo = null;
-                            if (_mt.APTraderInfos.TryGetValue(int.Parse(_S[1]), out apinfo))
+                            if (_mt.APTraderInfos.TryGetValue(int.Parse(idParts[1]), out apinfo))
                             {
                                 PositionInfo p = null;
                                 if (apinfo.Account == account && apinfo.PositionInfos.TryGetValue(_sym, out p))
                                 {
-                                    string XX = string.Format("{0},{1}", apinfo.Account, _sym);
-                                    PositionInfo pp = null;
-                                    if (!positions.TryGetValue(XX, out pp))
+                                    string positionKey = string.Format("{0},{1}", apinfo.Account, _sym);
+                                    PositionInfo sumPosition = null;
+                                    if (!positions.TryGetValue(positionKey, out sumPosition))
                                     {
-                                        pp = new PositionInfo();
-                                        pp.BrokerSymbolName = _sym;
-                                        pp.BigPointValue = p.BigPointValue;
-                                        positions.Add(XX, pp);
+                                        sumPosition = new PositionInfo();
+                                        sumPosition.BrokerSymbolName = _sym;
+                                        sumPosition.BigPointValue = p.BigPointValue;
+                                        positions.Add(positionKey, sumPosition);
                                     }
-                                    pp.Position += p.Position;
-                                    pp.totalAmount_ += p.totalAmount_;
-                                    pp.CurrentPrice = p.CurrentPrice;
+                                    sumPosition.Position += p.Position;
+                                    sumPosition.totalAmount_ += p.totalAmount_;
+                                    sumPosition.CurrentPrice = p.CurrentPrice;
                                 }
                             }
                         }
                     }
                 }
-                PositionInfo ppppp = null;
-                if (positions.TryGetValue(string.Format("{0},{1}", account, _sym), out ppppp))
+                PositionInfo accountPosition = null;
+                if (positions.TryGetValue(string.Format("{0},{1}", account, _sym), out accountPosition))
                 {
-                    if (ppppp.Position != 0)
+                    if (accountPosition.Position != 0)
                     {
-                        if (Math.Sign(orderQty) != Math.Sign(ppppp.Position))
+                        if (Math.Sign(orderQty) != Math.Sign(accountPosition.Position))
                         {
-                            if (Math.Abs(orderQty / ppppp.Position) == 1)
+                            if (Math.Abs(orderQty / accountPosition.Position) == 1)
                             {
                                 return 1;
                             }
-                            else if (Math.Abs(orderQty / ppppp.Position) == 2)
+                            else if (Math.Abs(orderQty / accountPosition.Position) == 2)
                             {
                                 return 2;
                             }
@@ -1325,18 +1325,18 @@ namespace MCTP
                 Adviser3_.OnAccountUpdates(accrec.AccKey, MTPA_AccountAttribites.CashLedger, 0);
                 Adviser3_.OnAccountUpdates(accrec.AccKey, MTPA_AccountAttribites.EquityWithLoan, 0);
                 double openPL_ = 0;
-                List<string> B2T_ = null;
-                Acccout2Traders.TryGetValue(accrec.AccKey, out B2T_);
-                if (B2T_ != null)
+                List<string> traderTags = null;
+                Acccout2Traders.TryGetValue(accrec.AccKey, out traderTags);
+                if (traderTags != null)
                 {
-                    foreach (string IDs in B2T_)
+                    foreach (string IDs in traderTags)
                     {
-                        string[] _S = IDs.Split('|');
+                        string[] idParts = IDs.Split('|');
                         MCTrader _mt = null;
-                        if (MCTraderList.TryGetValue(int.Parse(_S[0]), out _mt))
+                        if (MCTraderList.TryGetValue(int.Parse(idParts[0]), out _mt))
                         {
                             ApTraderInfo apinfo = null;
-                            if (_mt.APTraderInfos.TryGetValue(int.Parse(_S[1]), out apinfo))
+                            if (_mt.APTraderInfos.TryGetValue(int.Parse(idParts[1]), out apinfo))
                             {
                                 foreach (PositionInfo p in apinfo.PositionInfos.Values)
                                 {
@@ -1360,18 +1360,18 @@ namespace MCTP
                 {
                     foreach (KeyValuePair<string, PositionInfo> position in apinfo.PositionInfos)
                     {
-                        string XX = string.Format("{0},{1}", apinfo.Account, position.Key);
-                        PositionInfo pp = null;
-                        if (!positions.TryGetValue(XX, out pp))
+                        string positionKey = string.Format("{0},{1}", apinfo.Account, position.Key);
+                        PositionInfo sumPosition = null;
+                        if (!positions.TryGetValue(positionKey, out sumPosition))
                         {
-                            pp = new PositionInfo();
-                            pp.BrokerSymbolName = position.Key;
-                            pp.BigPointValue = position.Value.BigPointValue;
-                            positions.Add(XX, pp);
+                            sumPosition = new PositionInfo();
+                            sumPosition.BrokerSymbolName = position.Key;
+                            sumPosition.BigPointValue = position.Value.BigPointValue;
+                            positions.Add(positionKey, sumPosition);
                         }
-                        pp.Position += position.Value.Position;
-                        pp.totalAmount_ += position.Value.totalAmount_;
-                        pp.CurrentPrice = position.Value.CurrentPrice;
+                        sumPosition.Position += position.Value.Position;
+                        sumPosition.totalAmount_ += position.Value.totalAmount_;
+                        sumPosition.CurrentPrice = position.Value.CurrentPrice;
                     }
                 }
             }
@@ -1390,34 +1390,34 @@ namespace MCTP
         public void PositionUpdata(string _sym)
         {
             SortedList<string, PositionInfo> positions = new SortedList<string, PositionInfo>();
-            List<string> _O = null;
-            BrokerSymbol2Traders.TryGetValue(_sym, out _O);
-            if (_O != null)
+            List<string> traderTags = null;
+            BrokerSymbol2Traders.TryGetValue(_sym, out traderTags);
+            if (traderTags != null)
             {
-                foreach (string IDs in _O)
+                foreach (string IDs in traderTags)
                 {
-                    string[] _S = IDs.Split('|');
+                    string[] idParts = IDs.Split('|');
                     MCTrader _mt = null;
-                    if (MCTraderList.TryGetValue(int.Parse(_S[0]), out _mt))
+                    if (MCTraderList.TryGetValue(int.Parse(idParts[0]), out _mt))
                     {
                         ApTraderInfo apinfo = null;
-                        if (_mt.APTraderInfos.TryGetValue(int.Parse(_S[1]), out apinfo))
+                        if (_mt.APTraderInfos.TryGetValue(int.Parse(idParts[1]), out apinfo))
                         {
                             PositionInfo p = null;
                             if (apinfo.PositionInfos.TryGetValue(_sym, out p))
                             {
-                                string XX = string.Format("{0},{1}", apinfo.Account, _sym);
-                                PositionInfo pp = null;
-                                if (!positions.TryGetValue(XX, out pp))
+                                string positionKey = string.Format("{0},{1}", apinfo.Account, _sym);
+                                PositionInfo sumPosition = null;
+                                if (!positions.TryGetValue(positionKey, out sumPosition))
                                 {
-                                    pp = new PositionInfo();
-                                    pp.BrokerSymbolName = _sym;
-                                    pp.BigPointValue = p.BigPointValue;
-                                    positions.Add(XX, pp);
+                                    sumPosition = new PositionInfo();
+                                    sumPosition.BrokerSymbolName = _sym;
+                                    sumPosition.BigPointValue = p.BigPointValue;
+                                    positions.Add(positionKey, sumPosition);
                                 }
-                                pp.Position += p.Position;
-                                pp.totalAmount_ += p.totalAmount_;
-                                pp.CurrentPrice = p.CurrentPrice;
+                                sumPosition.Position += p.Position;
+                                sumPosition.totalAmount_ += p.totalAmount_;
+                                sumPosition.CurrentPrice = p.CurrentPrice;
                             }
                         }
                     }
@@ -1444,35 +1444,35 @@ namespace MCTP
             }
             SortedList<string, PositionInfo> positions = new SortedList<string, PositionInfo>();
 
-            List<string> _O = null;
-            BrokerSymbol2Traders.TryGetValue(_sym, out _O);
-            if (_O != null)
+            List<string> traderTags = null;
+            BrokerSymbol2Traders.TryGetValue(_sym, out traderTags);
+            if (traderTags != null)
             {
-                foreach (string IDs in _O)
+                foreach (string IDs in traderTags)
                 {
-                    string[] _S = IDs.Split('|');
+                    string[] idParts = IDs.Split('|');
                     MCTrader _mt = null;
-                    if (MCTraderList.TryGetValue(int.Parse(_S[0]), out _mt))
+                    if (MCTraderList.TryGetValue(int.Parse(idParts[0]), out _mt))
                     {
                         ApTraderInfo apinfo = null;
-                        if (_mt.APTraderInfos.TryGetValue(int.Parse(_S[1]), out apinfo))
+                        if (_mt.APTraderInfos.TryGetValue(int.Parse(idParts[1]), out apinfo))
                         {
                             PositionInfo p = null;
                             if (apinfo.PositionInfos.TryGetValue(_sym, out p))
                             {
                                 p.CurrentPrice = _price;
-                                string XX = string.Format("{0},{1}", apinfo.Account, _sym);
-                                PositionInfo pp = null;
-                                if (!positions.TryGetValue(XX, out pp))
+                                string positionKey = string.Format("{0},{1}", apinfo.Account, _sym);
+                                PositionInfo sumPosition = null;
+                                if (!positions.TryGetValue(positionKey, out sumPosition))
                                 {
-                                    pp = new PositionInfo();
-                                    pp.BrokerSymbolName = _sym;
-                                    pp.BigPointValue = p.BigPointValue;
-                                    positions.Add(XX, pp);
+                                    sumPosition = new PositionInfo();
+                                    sumPosition.BrokerSymbolName = _sym;
+                                    sumPosition.BigPointValue = p.BigPointValue;
+                                    positions.Add(positionKey, sumPosition);
                                 }
-                                pp.Position += p.Position;
-                                pp.totalAmount_ += p.totalAmount_;
-                                pp.CurrentPrice = p.CurrentPrice;
+                                sumPosition.Position += p.Position;
+                                sumPosition.totalAmount_ += p.totalAmount_;
+                                sumPosition.CurrentPrice = p.CurrentPrice;
                                 apinfo.AccountOpenPL += p.OpenPL;
                             }
                         }
@@ -1706,7 +1706,7 @@ namespace MCTP
                                     MTPA_SOrder3 Corder;
                                     m_orders.TryGetValue(MCOrderID.ToString(), out Corder);
 
-                                    int _w = p.Position;
+                                    int prevPosition = p.Position;
                                     p.CurrentPrice = apOrder.AvgFillPrice == 0 ? AvgFillPrice : apOrder.AvgFillPrice;
                                     if ((apOrder.APOrderType & APOrderType.MarketPriceOrder) == APOrderType.MarketPriceOrder)
                                     {
@@ -1717,7 +1717,7 @@ namespace MCTP
                                         p.Position += (Corder.Action == MTPA_OrdrActn.Buy) ? thisFilled : -thisFilled;
                                     }
 
-                                    if (_w * p.Position <= 0)
+                                    if (prevPosition * p.Position <= 0)
                                     {
                                         p.totalAmount_ = 0;
                                         thisFilledAmount = thisFilledAmount * System.Math.Abs(p.Position) / thisFilled;
@@ -2246,12 +2246,12 @@ namespace MCTP
                     List<OCOOrder> _sameGroup = ocoGroupOrders.GetSameGroupOrder(_order.MCOrderID);
                     if (_sameGroup.Count > 0)
                     {
-                        string tttt = string.Format("[{0}]修改委託內容：", TraderId);
+                        string content = string.Format("[{0}]修改委託內容：", TraderId);
                         foreach (var item in _sameGroup)
                         {
-                            tttt += OCOGroupOrders.ocoContent2(item);
+                            content += OCOGroupOrders.ocoContent2(item);
                         }
-                        WriteLogMsg(MessageLevel.Log, tttt);
+                        WriteLogMsg(MessageLevel.Log, content);
                     }
 
                     orderlist = ocoGroupOrders.ModifyCheck(_order, curpri);
@@ -2644,25 +2644,25 @@ namespace MCTP
         /// <param name="mcTraderID_"></param>
         public void Add2Traders(int apTraderID_, string key, int mcTraderID_, SortedList<string, List<string>> T)
         {
-            List<string> _test;
+            List<string> traderTags;
             if (string.IsNullOrEmpty(key))
             {
                 return;
             }
             string Alltag = string.Format("{0}|{1}", mcTraderID_, apTraderID_);
 
-            if (T.TryGetValue(key, out _test))
+            if (T.TryGetValue(key, out traderTags))
             {
-                if (!_test.Contains(Alltag))
+                if (!traderTags.Contains(Alltag))
                 {
-                    _test.Add(Alltag);
+                    traderTags.Add(Alltag);
                 }
             }
             else
             {
-                _test = new List<string>();
-                _test.Add(Alltag);
-                T.Add(key, _test);
+                traderTags = new List<string>();
+                traderTags.Add(Alltag);
+                T.Add(key, traderTags);
             }
         }
 
