@@ -489,13 +489,11 @@ namespace MCTP
 			
 			for (int i = 0; i < LowerOrders_.Count; i++)
 			{
-				ATPluginInterface.MTPA_OrderPrice lowerLeavesQty = LowerOrders_[i].leaveQty;
 				double lowerPrice = LowerOrders_[i].SOrder3.Category == ATPluginInterface.MTPA_OrdrCtgry.LIMIT ? LowerOrders_[i].SOrder3.LimitPrice : LowerOrders_[i].SOrder3.StopPrice;
 				for (int j = 0; j < UpperOrders_.Count; j++)
 				{
 					if (!UpperOrders_[j].isRealSend)
 					{
-						ATPluginInterface.MTPA_OrderPrice upperLeavesQty = UpperOrders_[j].leaveQty;
 						double upperPrice = UpperOrders_[j].SOrder3.Category == ATPluginInterface.MTPA_OrdrCtgry.LIMIT ? UpperOrders_[j].SOrder3.LimitPrice : UpperOrders_[j].SOrder3.StopPrice;
 						//下單兩邊買賣方向下相反，第一單要為下買單，價格比較高，委託分別是欲吃ASK/打Bid
 						if (LowerOrders_[i].SOrder3.Action != UpperOrders_[j].SOrder3.Action)

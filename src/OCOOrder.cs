@@ -76,7 +76,7 @@ namespace MCTP
                 }
                 else
                 {
-                    return (double)SOrder3.StopPrice;
+                    return SOrder3.StopPrice;
                 }
             }
         }
@@ -86,7 +86,7 @@ namespace MCTP
             {
                 if (SOrder3.Category == ATPluginInterface.MTPA_OrdrCtgry.MTPA_OrdrCtgry_SLimit)
                 {
-                    return (double)SOrder3.LimitPrice;
+                    return SOrder3.LimitPrice;
                 }
                 else
                 {

@@ -9,7 +9,7 @@ namespace MCTP
         Fenvivia.BaseTradingCenter TradingCenter;
         bool washOrderFlag = false;
 
-        private const ATPluginInterface.MTPA_OrdrsStatus WashRejectOrderStatus = (ATPluginInterface.MTPA_OrdrsStatus)4;
+        private const ATPluginInterface.MTPA_OrdrsStatus WashRejectOrderStatus = ATPluginInterface.MTPA_OrdrsStatus.Rejected;
 
         public double WashPriceRange
         {
@@ -265,7 +265,7 @@ namespace MCTP
         //為了在出市場代號的地方使用
         public double getMarketPriceByExchangeSymbol(string SymbolExchange, string SymbolName)
         {
-            string symbolKey = string.Format("{0}_{1}", SymbolExchange, SymbolName); ;
+            string symbolKey = string.Format("{0}_{1}", SymbolExchange, SymbolName);
             SymbolPrice temp = null;
             if (SymbolPriceList.TryGetValue(symbolKey, out temp))
             {

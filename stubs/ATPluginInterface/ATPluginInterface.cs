@@ -85,18 +85,6 @@ namespace ATPluginInterface
         public int PutOrCall;
         public double StrikePrice;
     }
-
-    public struct MTPA_OrderPrice
-    {
-        public double Value;
-
-        public static implicit operator MTPA_OrderPrice(double v)
-        {
-            MTPA_OrderPrice p;
-            p.Value = v;
-            return p;
-        }
-    }
     #endregion
 
     #region 插件實作的介面

@@ -13,7 +13,7 @@ namespace XSim
 
         public void LoadMarketConfig()
         {
-            MarketLoader.Initialize((BaseTradingCenter)null, MarketSupport);
+            MarketLoader.Initialize(null, MarketSupport);
         }
 
         public void Initialize(BrokerConnectionsTradingCenter tradingCenter)

@@ -835,8 +835,7 @@ namespace MCTP
         /// <returns></returns>
         public static string GvGetStringByName(string strKey)
         {
-            string strResult = Marshal.PtrToStringAnsi(GV_GetNamedString(strKey, "GvErrorMessage"));
-            return strResult;
+            return Marshal.PtrToStringAnsi(GV_GetNamedString(strKey, "GvErrorMessage"));
         }
 
         /// <summary>
@@ -937,7 +936,6 @@ namespace MCTP
         /// <returns></returns>
         public static bool GetStrategyPosition(string strModule, ref string strStrategy, ref double dStrikePrice, ref int iEntryOffset, ref int iExitOffset, ref int iPosition)
         {
-            string strErrorMessage = string.Empty;
             //避免GV資料跑掉 讓程式中斷
             try
             {
@@ -948,8 +946,7 @@ namespace MCTP
                 iPosition = GvGetIntByName(strModule + "_Position");
                 if ("GvErrorMessage" == strStrategy || -9999d == dStrikePrice || -9999 == iEntryOffset || -9999 == iExitOffset || -9999 == iPosition)
                 {
-                    strErrorMessage = string.Format("GV資料 strStrategy【{0}】, dStrikePrice【{1}】, iEntryOffset【{2}】, iExitOffset【{3}】, iPosition【{4}】", strStrategy, dStrikePrice, iEntryOffset, iExitOffset, iPosition);
-                    strStrategy = strErrorMessage;
+                    strStrategy = string.Format("GV資料 strStrategy【{0}】, dStrikePrice【{1}】, iEntryOffset【{2}】, iExitOffset【{3}】, iPosition【{4}】", strStrategy, dStrikePrice, iEntryOffset, iExitOffset, iPosition);
                     return false;
                 }
                 return true;

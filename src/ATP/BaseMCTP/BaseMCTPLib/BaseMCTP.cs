@@ -122,7 +122,7 @@ namespace MCTP
             base.WriteLogMsg(messageLevel, Text);
 
             // show to investorReport
-            if (((int)messageLevel & (int)MessageLevel.Report) == (int)MessageLevel.Report)
+            if ((messageLevel & MessageLevel.Report) == MessageLevel.Report)
             {
                 Adviser_.OnMessage(
                     messageLevel == (MessageLevel.Report | MessageLevel.Error) ? MTPA_MessageType.Error :
@@ -132,7 +132,7 @@ namespace MCTP
             }
 
             // send to the client
-            if (((int)messageLevel & (int)MessageLevel.MessageBox) == (int)MessageLevel.MessageBox)
+            if ((messageLevel & MessageLevel.MessageBox) == MessageLevel.MessageBox)
             {
                 switch (messageLevel)
                 {
@@ -151,8 +151,6 @@ namespace MCTP
             System.Reflection.AssemblyName assemblyInfo = System.Reflection.Assembly.GetExecutingAssembly().GetName();
             System.Version ver = assemblyInfo.Version;
             DateTime verDate = new DateTime(2000, 1, 1);
-            DateTime VerDateTime = verDate.AddDays(ver.Build);
-            VerDateTime.AddSeconds(ver.Revision * 2);
 
             WriteLogMsg(MessageLevel.Log,
                 String.Format(
@@ -375,7 +373,7 @@ namespace MCTP
 
             WashOrderStatus wosState;
             WM.chkDisableOrderState(OrderID, out wosState);
-            bool isTriggeredPRICE = (int)wosState >= (int)WashOrderStatus.TriggeredPRICE;
+            bool isTriggeredPRICE = wosState >= WashOrderStatus.TriggeredPRICE;
 
             if (isTriggeredPRICE && !checkIsMTrade(TraderID))
             {
@@ -655,7 +653,7 @@ namespace MCTP
         }
         void RTLog(string message)
         {
-            if (this.CommonSettings.LogDetailFlag >= (Fenvivia.LogDetailFlags)LogDetailFlags.RT)
+            if (this.CommonSettings.LogDetailFlag >= LogDetailFlags.RT)
             {
                 WriteLogMsg(MessageLevel.Log, message);
             }
@@ -1534,7 +1532,7 @@ namespace MCTP
             ModifyOrderState.TryGetValue(MCOrderID2, out isModify);
             WashOrderStatus wcState;
             WM.chkDisableOrderState(MCOrderID2, out wcState);
-            bool isNotfillOrder = (int)wcState < (int)WashOrderStatus.TriggeredPRICE;
+            bool isNotfillOrder = wcState < WashOrderStatus.TriggeredPRICE;
             WriteLogMsg(MessageLevel.Log,
                 string.Format("[{0}:{1}]Is ModifyOrder={2} | DisableOrderState={3} ",
                 trader.APTraderID, apOrder.APOrderID, isModify, wcState.ToString()));
@@ -1556,7 +1554,7 @@ namespace MCTP
 
             if (MCOrder2APOrder.ContainsKey(MCOrderID2) == true
                 && isModify !=false
-                && (int)wcState < (int)WashOrderStatus.TriggeredTIME
+                && wcState < WashOrderStatus.TriggeredTIME
                 && isAPOrderChanged != false
                 )
             {
@@ -2572,7 +2570,7 @@ namespace MCTP
                             WriteLogMsg(MessageLevel.Log, string.Format("[{0}:{1}][{2}] OldAPOrderID=[{2}]", tempAPTrderID, aptrderID, MCOrderID));
                         }
                     }
-                    else if ((int)wosState >=  (int)WashOrderStatus.TriggeredPRICE )
+                    else if (wosState >= WashOrderStatus.TriggeredPRICE)
                     {
                         if (neworder.PType_ != OrderPType.LimitMarket)
                         {
@@ -2760,9 +2758,9 @@ namespace MCTP
                     strPathLogFile, dtNow.Year, dtNow.Month, dtNow.Day);
                 string strLog = dtNow.Date.ToShortDateString() + " " + dtNow.TimeOfDay + " 訊息:" + message;
 
-                if (!Directory.Exists(@strPathLogFile))
+                if (!Directory.Exists(strPathLogFile))
                 {
-                    Directory.CreateDirectory(@strPathLogFile);
+                    Directory.CreateDirectory(strPathLogFile);
                 }
                 using (StreamWriter writer = new StreamWriter(strFileName, true))
                 {
