@@ -1706,14 +1706,7 @@ namespace MCTP
 
                                     int prevPosition = p.Position;
                                     p.CurrentPrice = apOrder.AvgFillPrice == 0 ? AvgFillPrice : apOrder.AvgFillPrice;
-                                    if ((apOrder.APOrderType & APOrderType.MarketPriceOrder) == APOrderType.MarketPriceOrder)
-                                    {
-                                        p.Position += (Corder.Action == MTPA_OrdrActn.Buy) ? thisFilled : -thisFilled;
-                                    }
-                                    else
-                                    {
-                                        p.Position += (Corder.Action == MTPA_OrdrActn.Buy) ? thisFilled : -thisFilled;
-                                    }
+                                    p.Position += (Corder.Action == MTPA_OrdrActn.Buy) ? thisFilled : -thisFilled;
 
                                     if (prevPosition * p.Position <= 0)
                                     {
