@@ -399,7 +399,7 @@ namespace MCTP
                                     System.Threading.Thread rejectThread = new System.Threading.Thread(notifyReject);
                                     rejectThread.Start();
                                 }
-                                this.TradingCenter.WriteLogMsg(Fenvivia.MessageLevel.Debug, string.Format("[{0}:{1}][{2}] OldAPOrderID=[{2}]", w.APTrderID, newAPOrderID, oldAPOrderID));
+                                this.TradingCenter.WriteLogMsg(Fenvivia.MessageLevel.Debug, string.Format("[{0}:{1}][{2}] OldAPOrderID=[{3}]", w.APTrderID, newAPOrderID, trader.StrategyName, oldAPOrderID));
                             }
                             else
                             {
@@ -436,7 +436,7 @@ namespace MCTP
                             int newAPOrderID = this.TradingCenter.PlaceOrder(trader, ref w.SOrder, ref ao, ref rejectMsg);
                             (this.TradingCenter as MCTP.BaseImplMCTP).changAPOrderID(w.MCOrderID, newAPOrderID, oldAPOrderID, false);
                             w.APOrderID = newAPOrderID;
-                            this.TradingCenter.WriteLogMsg(Fenvivia.MessageLevel.Debug, string.Format("[{0}:{1}][{2}] OldAPOrderID=[{2}]", w.APTrderID, newAPOrderID, oldAPOrderID));
+                            this.TradingCenter.WriteLogMsg(Fenvivia.MessageLevel.Debug, string.Format("[{0}:{1}][{2}] OldAPOrderID=[{3}]", w.APTrderID, newAPOrderID, trader.StrategyName, oldAPOrderID));
                         }
                         else
                         {

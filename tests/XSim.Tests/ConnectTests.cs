@@ -102,6 +102,7 @@ namespace XSim.Tests
                 Assert.Equal(new DateTime(2026, 12, 16), info.SymbolExpiry);
                 Assert.Equal(PluginSession.Sym, ((MTPA_ITradingPluginSymbology3)s.Plugin).get_BrokerSymbolName(info));
                 Assert.Equal(MTPA_MCSymbolCategories.Future, ((MTPA_ITradingPluginSymbology2)s.Plugin).get_SymbolCategory(PluginSession.Sym));
+                Assert.Equal(string.Empty, ((MTPA_ITradingPluginSymbology3)s.Plugin).get_MCSymbolInfo("0|TAIFEX|F|TXF|TXF|M|2026/12/16").SymbolName);
             }
         }
 

@@ -150,6 +150,10 @@ namespace XSim.Tests
                 await yes;
                 s.Host.WaitFor(string.Format("Order {0} Filled filled=4", id));
                 s.Host.WaitFor("Position F001-1234567- -2");
+
+                // 3 口對 -2 口既非平倉也非反轉: 不問
+                id = s.Order(-1, PluginSession.SOrder(MTPA_OrdrActn.Buy, MTPA_OrdrCtgry.Market, 3));
+                s.Host.WaitFor(string.Format("Order {0} Filled filled=3", id));
             }
         }
     }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Cube.KFCLib;
 using Cubic.CSTC.TW;
 using Fenvivia;
+using MCTP;
 using Microsoft.Win32;
 using Xunit;
 
@@ -66,6 +67,13 @@ namespace XSim.Tests
             Assert.Equal(new DateTime(2026, 12, 1), MarketLoader.NearDeliveryMonth(new DateTime(2026, 12, 16)));
             Assert.Equal(new DateTime(2027, 1, 1), MarketLoader.NearDeliveryMonth(new DateTime(2026, 12, 17)));
             Assert.Equal(new DateTime(2027, 4, 1), MarketLoader.NearDeliveryMonth(new DateTime(2027, 3, 18)));
+        }
+
+        [Fact]
+        public void SameAccountStrategyAndSymbolGetTheSameAPTraderBeforeAnyOrder()
+        {
+            MCTrader trader = new MCTrader(1);
+            Assert.Equal(trader.tryGetAPTraderID("F001-1234567-", "S", "TXF"), trader.tryGetAPTraderID("F001-1234567-", "S", "TXF"));
         }
 
         [Fact]

@@ -45,6 +45,7 @@ namespace XSim.Tests
                 s.Quote(16990);
                 s.Host.WaitFor(string.Format("Order {0} Filled filled=1 avg=16990", id));
                 s.Server.WaitFor("Qty=1 Pri=M TIF=I");
+                Assert.Contains(string.Format("預設交易模組] OldAPOrderID=[{0}]", id), s.ReadLog());
                 Assert.False(s.Host.Has(string.Format("Order {0} Filled", outOfRange)));
             }
         }

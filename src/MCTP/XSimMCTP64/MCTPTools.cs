@@ -68,6 +68,7 @@ namespace MCTP
                     catch (Exception _e)
                     {
                         BaseImplMCTP.Writelog("ToolsMCTP.MakeMCSymbolInfo2 Erro:" + value + ",Exception:" + _e.Message);
+                        break;
                     }
                 }
                 else

@@ -83,6 +83,7 @@ namespace MCTP
 
             result = APTraderID = APTraderID + 1;
             APTraderInfos.Add(result, new ApTraderInfo(account, MCTraderID_, result, strategyName));
+            APTraderInfos[result].ApSymboID = symboID;
 
             return result;
         }

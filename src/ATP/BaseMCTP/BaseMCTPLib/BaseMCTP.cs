@@ -1192,11 +1192,11 @@ namespace MCTP
                     {
                         if (Math.Sign(orderQty) != Math.Sign(accountPosition.Position))
                         {
-                            if (Math.Abs(orderQty / accountPosition.Position) == 1)
+                            if (Math.Abs((double)orderQty / accountPosition.Position) == 1)
                             {
                                 return 1;
                             }
-                            else if (Math.Abs(orderQty / accountPosition.Position) == 2)
+                            else if (Math.Abs((double)orderQty / accountPosition.Position) == 2)
                             {
                                 return 2;
                             }
