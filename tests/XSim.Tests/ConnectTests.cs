@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.Serialization;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using ATPluginInterface;
@@ -39,6 +42,10 @@ namespace XSim.Tests
                 Ui.Run(() => s.P.Disconnect());
                 Assert.False(s.P.IsConnected);
             }
+            // 訊息可以再送一次, 連線元件可以再釋放一次
+            XSim.MessageBuilder message = new XSim.MessageBuilder(2, "H");
+            Assert.Equal(message.ToSendBytes(), message.ToSendBytes());
+            Ui.Run(() => { XSim.XSimIvrClient client = new XSim.XSimIvrClient(); client.Dispose(); client.Dispose(); });
         }
 
         [Fact]
@@ -49,6 +56,24 @@ namespace XSim.Tests
                 Ui.Run(() => s.P.Connect(null));
                 Assert.Contains("使用者或密碼錯誤", s.Host.WaitFor("Connection Disconnected 登入失敗"));
                 Assert.False(s.P.IsConnected);
+
+                // 回覆的中文字分在兩次讀取: 接起來才解碼
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                BrokerConnectionParam param = BrokerConnectionParam.Load(ImplMCTP.CommonRegKey);
+                param.Host = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+                param.Save(ImplMCTP.CommonRegKey);
+                int from = s.Host.Count;
+                Ui.Run(() => s.P.Connect(null));
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    byte[] reply = Encoding.Default.GetBytes("SrcSeqNo=1\u0001ErrCode=101\u0001ErrText=使用者或密碼錯誤\n");
+                    client.GetStream().Write(reply, 0, 32);
+                    Thread.Sleep(300);
+                    client.GetStream().Write(reply, 32, reply.Length - 32);
+                    Assert.Contains("登入失敗(101): 使用者或密碼錯誤", s.Host.WaitFor("Connection Disconnected", from));
+                }
+                listener.Stop();
             }
         }
 

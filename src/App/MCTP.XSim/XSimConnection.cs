@@ -366,15 +366,17 @@ namespace XSim
 
             xSimOrder.OrderNo = ordKey;
             xSimOrder.OrigOrderKey = ordKey;
+            xSimOrder.AmendOrderKey = ordKey;
+            WorkingOrders_.AddBrokerOrder(xSimOrder);
+            SendingOrders_.AddBrokerOrder((int)sb.MsgSeqNo, xSimOrder);
             if (SendCmd(sb))
             {
-                WorkingOrders_.AddBrokerOrder(xSimOrder);
-                SendingOrders_.AddBrokerOrder((int)sb.MsgSeqNo, xSimOrder);
                 sendResult = "Sending...";
-                xSimOrder.AmendOrderKey = ordKey;
                 return true;
             }
 
+            WorkingOrders_.RemoveBrokerOrder(xSimOrder);
+            SendingOrders_.TryGetBrokerOrderAndRemove((int)sb.MsgSeqNo);
             sendResult = "No connection";
             return false;
 

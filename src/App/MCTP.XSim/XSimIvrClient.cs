@@ -52,6 +52,7 @@ namespace XSim
     public class XSimClient : global::System.Windows.Forms.Control
     {
         private byte[] ReadBuffer_ = new byte[32 * 1024];
+        private System.Text.Decoder ReadDecoder_ = System.Text.Encoding.Default.GetDecoder();
         System.Windows.Forms.Timer HeartbeatTimer_ = new System.Windows.Forms.Timer();
 
         /// <summary>
@@ -137,7 +138,8 @@ namespace XSim
 
         public void Disconnect()
         {
-            HeartbeatTimer_.Stop();
+            if (HeartbeatTimer_ != null)
+                HeartbeatTimer_.Stop();
 
             if (TcpClient_ == null)
                 return;
@@ -159,6 +161,7 @@ namespace XSim
                 TcpClient_.EndConnect(ar);
                 TcpStream_ = TcpClient_.GetStream();
                 ReadString_ = string.Empty;
+                ReadDecoder_.Reset();
                 MsgSeqNo_ = 0;
 
                 BeginRead();
@@ -218,7 +221,8 @@ namespace XSim
                 }
                 else
                 {
-                    ReadString_ += System.Text.Encoding.Default.GetString(ReadBuffer_, 0, rdcnt);
+                    char[] chars = new char[ReadDecoder_.GetCharCount(ReadBuffer_, 0, rdcnt)];
+                    ReadString_ += new string(chars, 0, ReadDecoder_.GetChars(ReadBuffer_, 0, rdcnt, chars, 0));
                     if (!this.IsDisposed)
                     {
                         Invoke((MethodInvoker)delegate

@@ -88,17 +88,18 @@ namespace XSim
 
         public byte[] ToSendBytes()
         {
-            int len = Builder_.Length;
+            StringBuilder sendBuilder = new StringBuilder(ToString());
+            int len = sendBuilder.Length;
             if(len > 0)
             {
-                if(Builder_[len-1] == '\x001')
+                if(sendBuilder[len-1] == '\x001')
                 {
-                    Builder_[len-1] = '\n';
+                    sendBuilder[len-1] = '\n';
                 }
                 else
-                    Builder_.Append('\n');
+                    sendBuilder.Append('\n');
             }
-            return Encoding.Default.GetBytes(ToString());
+            return Encoding.Default.GetBytes(sendBuilder.ToString());
         }
 
     }
