@@ -53,6 +53,7 @@ namespace XSim
     {
         private byte[] ReadBuffer_ = new byte[32 * 1024];
         private System.Text.Decoder ReadDecoder_ = System.Text.Encoding.Default.GetDecoder();
+        private char[] ReadChars_ = new char[System.Text.Encoding.Default.GetMaxCharCount(32 * 1024)];
         System.Windows.Forms.Timer HeartbeatTimer_ = new System.Windows.Forms.Timer();
 
         /// <summary>
@@ -221,8 +222,7 @@ namespace XSim
                 }
                 else
                 {
-                    char[] chars = new char[ReadDecoder_.GetCharCount(ReadBuffer_, 0, rdcnt)];
-                    ReadString_ += new string(chars, 0, ReadDecoder_.GetChars(ReadBuffer_, 0, rdcnt, chars, 0));
+                    ReadString_ += new string(ReadChars_, 0, ReadDecoder_.GetChars(ReadBuffer_, 0, rdcnt, ReadChars_, 0));
                     if (!this.IsDisposed)
                     {
                         Invoke((MethodInvoker)delegate
